@@ -3,7 +3,7 @@ using Rendario.Applications.Perseus.Plugin.LA.Manager;
 using Rendario.Types;
 using Maps.Common.Utils.Logging;
 using Maps.Common.Various;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.ViewModels;
 using System;
@@ -210,7 +210,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             {
                 var errorMessage = "Error setting acquisition channel: " + ex.Message;
                 Log.WriteException(errorMessage, LogEntryCategory.InternalError, "AcquisitionChannelViewModel", ex);
-                dialogService.ShowMessage("Error", errorMessage, MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Error);
+                dialogService.ShowMessage("Error", errorMessage, MessageDialog.ButtonPreset.OK, MessageDialog.DialogIcon.Error);
             }
         }
 

@@ -5,7 +5,7 @@ using Rendario.Types;
 using Maps.Common.Services.ServiceContainer;
 using Maps.Common.Utils.Logging;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Manager;
 using Maps.Plugins.ViewModels;
@@ -747,7 +747,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             {
                 string logMessage = "Error starting auto focus: " + ex.Message;
                 Log.WriteException(logMessage, "InternalError", nameof(MicroscopeControlsViewModel), ex);
-                this.dialogService.ShowMessage("Error", logMessage, MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Error);
+                this.dialogService.ShowMessage("Error", logMessage, MessageDialog.ButtonPreset.OK, MessageDialog.DialogIcon.Error);
             }
         }
     }

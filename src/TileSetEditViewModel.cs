@@ -145,7 +145,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             if (microscopeManager != null)
             {
                 microscopeManager.CurrentCryoModeChanged += microscopeManager_CurrentCryoModeChanged;
-                microscopeManager.ConnectionStateChanged += microscopeManager_ConnectionStateChanged;
+                microscopeManager.IsConnectedChanged += microscopeManager_ConnectionStateChanged;
                 microscopeManager.LiveSteamIsRunningChanged += laMicroscopeManager_LiveSteamIsRunningChanged;
                 microscopeManager.AvailableFocusOptionsChanged += microscopeManager_AvailableFocusOptionsChanged;
 
@@ -213,7 +213,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         private void UpdateAvailableFocusOptions()
         {
             var focusOptions = new List<LaFocusOption>(microscopeManager.AvailableFocusOptions);
-            if (laAcquisitionParameters.ZStackOption != ZStackOption.Disabled)
+            if (laAcquisitionParameters.ZStackOption != ZStackOption.NoAdjustment)
             {
                 CurrentFocusOption = LaFocusOption.None;
                 // The following line is kind of an odd construct, but this is what we have to do because of the
@@ -225,20 +225,17 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 
         private void CreateValidationRules()
         {
-            // The rule pairs for each property below use opposite predicate senses. The step-size
-            // rules return true when the value is invalid, while the Focus rules return true when
-            // the value is valid. A change to one pair must keep to how Rules evaluates its
-            // predicate.
+            // Each rule's predicate returns true when the value is valid.
             Rules.Add("AutoFocusStepSize",
                 () => "Focus step size value is not valid",
-                () => AutoFocusStepSize == null);
+                () => AutoFocusStepSize != null);
 
             // The range check applies only when both limits are set. FocusStepSizeLimits is fixed
             // at 50 nm to 500 µm in the constructor.
             Rules.Add("AutoFocusStepSize",
                 () => "Focus step size value is not valid",
-                () => FocusStepSizeLimits.Max != null && FocusStepSizeLimits.Min != null &&
-                      (AutoFocusStepSize > FocusStepSizeLimits.Max || AutoFocusStepSize < FocusStepSizeLimits.Min));
+                () => FocusStepSizeLimits.Max == null || FocusStepSizeLimits.Min == null ||
+                      (AutoFocusStepSize <= FocusStepSizeLimits.Max && AutoFocusStepSize >= FocusStepSizeLimits.Min));
 
             Rules.Add("Focus",
                 () => "Focus value is not valid",
@@ -275,7 +272,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 if (microscopeManager != null)
                 {
                     microscopeManager.CurrentCryoModeChanged -= microscopeManager_CurrentCryoModeChanged;
-                    microscopeManager.ConnectionStateChanged -= microscopeManager_ConnectionStateChanged;
+                    microscopeManager.IsConnectedChanged -= microscopeManager_ConnectionStateChanged;
                     microscopeManager.LiveSteamIsRunningChanged -= laMicroscopeManager_LiveSteamIsRunningChanged;
                     microscopeManager.AvailableFocusOptionsChanged -= microscopeManager_AvailableFocusOptionsChanged;
                 }

@@ -67,6 +67,22 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels.Annotations
     }
 
     /// <summary>
+    /// Indicates that the value of the marked element could never be <c>null</c>.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Indicates that a parameter is a path to a file or a folder within a web project.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
+    {
+    }
+
+    /// <summary>
     /// A flags enum, so values combine bitwise. Default is Access, Assign and
     /// InstantiatedWithFixedConstructorSignature, which is 7.
     /// </summary>
