@@ -26,8 +26,6 @@ namespace Rendario.Types
         public string Symbol { get; }
 
         internal double MetersPerUnit { get; }
-
-        public override string ToString() => Symbol;
     }
 
     /// <summary>A length; the raw value is in meters. Empty is the length of nothing, and equals only itself.</summary>
