@@ -1302,12 +1302,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         /// </summary>
         private void UpdateHFWFromNewObjective(LaObjective newObjective)
         {
-            if (newObjective != null)
+            if (CurrentObjective != null)
             {
                 // Magnification is a string parsed with the current culture; Double.Parse throws
                 // if it is not numeric. CurrentObjective resolves to null when the stored
-                // immersion and magnification match no available objective, and then this line
-                // throws.
+                // immersion and magnification match no available objective, as on a new tile
+                // set, and then there is no old magnification to rescale from.
                 var oldMagnification = Double.Parse(CurrentObjective.Magnification);
                 var newMagnification = Double.Parse(newObjective.Magnification);
                 var ratio = oldMagnification / newMagnification;

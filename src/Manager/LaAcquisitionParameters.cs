@@ -14,10 +14,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         private Length focusStart;
         private Length spacing;
         private Length focus = Length.Empty;
-        private Length autoFocusStepSize;
+        private Length autoFocusStepSize = Length.Empty;
         private int numberOfPlanes;
         private int timeFrames = 1;
-        private int autoFocusChannel;
+        private int autoFocusChannel = -1;
         private double timeIntervalMS;
         private ZStackOption zStackOption;
         private LaFocusOption focusOption;
@@ -42,7 +42,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         public int TimeFrames { get { return timeFrames; } set { Set(ref timeFrames, value, nameof(TimeFrames)); } }
 
-        /// <summary>Index into the selected channels of the channel that autofocus scores; -1 for none.</summary>
+        /// <summary>Index into TileSetEditViewModel.Channels (the visible channels of the current mode and cryo mode) of the channel that autofocus scores; -1 for none.</summary>
         public int AutoFocusChannel { get { return autoFocusChannel; } set { Set(ref autoFocusChannel, value, nameof(AutoFocusChannel)); } }
 
         public double TimeIntervalMS { get { return timeIntervalMS; } set { Set(ref timeIntervalMS, value, nameof(TimeIntervalMS)); } }
