@@ -105,6 +105,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             });
         }
 
+        // The new commands start enabled, so a rebuild while locked disables them at once.
+        if (this.systemLockService.IsLocked)
+        {
+          this.DisableExistingExperiments();
+        }
+
         this.OnPropertyChanged(nameof(this.ExperimentsMenuItems));
       }
       else
@@ -116,8 +122,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 
     private void DisableExistingExperiments()
     {
-      // Only commands that already exist are affected; a rebuild creates new commands without
-      // applying the current lock state.
+      // Only commands that already exist are affected; a rebuild applies the lock to its new
+      // commands itself.
       this.SetCommandCanExecute(false, this.experimentsMenuItems);
     }
 

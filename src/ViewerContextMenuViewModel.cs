@@ -9,6 +9,7 @@ using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.ViewModels;
 using System;
+using System.Globalization;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 {
@@ -80,10 +81,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                     string[] coords = param.Split(';');
                     if (coords.Length >= 2 && !string.IsNullOrEmpty(coords[0]) && !string.IsNullOrEmpty(coords[1]))
                     {
-                        // float.Parse uses the current culture, so the decimal separator in param
-                        // must match it; unparsable text is reported through the catch.
-                        pos = new Position(Length.FromMeters(float.Parse(coords[0])),
-                                           Length.FromMeters(float.Parse(coords[1])));
+                        // The coordinates use a dot as decimal separator whatever the culture;
+                        // unparsable text is reported through the catch.
+                        pos = new Position(Length.FromMeters(float.Parse(coords[0], CultureInfo.InvariantCulture)),
+                                           Length.FromMeters(float.Parse(coords[1], CultureInfo.InvariantCulture)));
                     }
                 }
                 LaSnapshotJob job = new LaSnapshotJob() { AcquisitionParameters = aqParams, StagePosition = pos };

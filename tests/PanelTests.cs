@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Linq;
 using Rendario.Applications.Perseus.Plugin.LA.Manager;
 using Rendario.Applications.Perseus.Plugin.LA.ViewModels;
@@ -60,9 +61,13 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Tests
             host.Dispatcher.Pump();
             Assert.True(run.CanExecute(null));
 
+            // A list rebuilt while locked starts with its commands disabled.
+            host.Lock.IsLocked = true;
             host.Instrument.PredefinedExperiments = new[] { "Only" };
             host.Dispatcher.Pump();
-            Assert.Equal("Only", Host.Get(Assert.Single(experiments.ExperimentsMenuItems.Cast<object>()), "Header"));
+            var only = Assert.Single(experiments.ExperimentsMenuItems.Cast<object>());
+            Assert.Equal("Only", Host.Get(only, "Header"));
+            Assert.False(((RelayCommand)Host.Get(((IList)Host.Get(only, "MenuItems"))[0], "Command")).CanExecute(null));
         }
 
         [Fact]
@@ -85,9 +90,19 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Tests
             var menu = host.Plugin.CreateViewerContextMenu();
             Assert.True(menu.SnapshotHereCommand.CanExecute(null));
 
-            menu.SnapshotHereCommand.Execute("0.001;-0.002");
-            menu.SnapshotHereCommand.Execute("");
-            menu.SnapshotHereCommand.Execute("one;two");
+            // The coordinates are read with a dot in a culture whose decimal separator is a comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                menu.SnapshotHereCommand.Execute("0.001;-0.002");
+                menu.SnapshotHereCommand.Execute("");
+                menu.SnapshotHereCommand.Execute("one;two");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var jobs = host.Jobs.QueuedJobs.Cast<LaSnapshotJob>().ToList();
             Assert.Equal(2, jobs.Count);
