@@ -184,11 +184,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 throw new ValidationException(message);
             }
 
-            // When too few planes fit, the spacing is halved instead of the planes being set. Each
-            // further call halves it again.
+            // When too few planes fit, the spacing is halved, but not below its minimum, instead of
+            // the planes being set. Each further call halves it again.
             if (numPlanes < vm.Planes.Min)
             {
-                vm.Spacing.Value = vm.Spacing.Value / 2.0;
+                Length halved = vm.Spacing.Value / 2.0;
+                vm.Spacing.Value = halved < vm.Spacing.Min ? vm.Spacing.Min : halved;
             }
             else
             {

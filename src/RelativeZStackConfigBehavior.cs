@@ -73,11 +73,13 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 spacing = vm.Spacing.Max;
             }
 
-            // Spacing is clamped to its own limits after the division, so Planes × Spacing may no
-            // longer match the written span.
+            // Spacing is clamped to its own limits after the division. At the top limit Planes ×
+            // Spacing may fall short of the written span; at the bottom limit the planes are cut
+            // to fit it, so the stack stays within the focus limits.
             if (spacing < vm.Spacing.Min)
             {
                 spacing = vm.Spacing.Min;
+                vm.Planes.Value = ZStackConfigViewModel.GetNumPlanes(dist, spacing);
             }
 
             vm.Spacing.Value = spacing;

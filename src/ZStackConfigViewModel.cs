@@ -309,7 +309,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             Length focus = GetCurrentFocus();
             if (focus > this.FocusEnd.Max - Spacing.Min)
             {
-                focus = FocusEnd.Max - Spacing.Value;
+                focus = FocusEnd.Max - Spacing.Min;
             }
             return focus;
         }
