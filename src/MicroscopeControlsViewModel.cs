@@ -673,6 +673,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             //Focus step
             this.AutoFocusStepSize = this.laMicroscopeManager.FocusStepSize.ToRendarioType();
 
+            // Runs on every connection, so the handler is removed first to keep one subscription.
+            laMicroscopeManager.CurrentAcquisitionChannelChanged -= laMicroscopeManager_CurrentAcquisitionChannelChanged;
             laMicroscopeManager.CurrentAcquisitionChannelChanged += laMicroscopeManager_CurrentAcquisitionChannelChanged;
             this.RefreshChannels();
             // Picks the first enabled channel; if RefreshActiveChannel already found an active

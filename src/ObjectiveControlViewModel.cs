@@ -58,9 +58,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 
         private void microscopeManager_CurrentObjectiveChanged(object sender, Base.Types.EventArgs<LaObjective> e)
         {
-            // Matches the new objective against the view models by reference; with no match the
-            // current objective becomes null.
-            CurrentObjective = this.AvailableObjectives.FirstOrDefault(objVM => objVM.Objective == e.Data);
+            // Matches the new objective against the view models by reference; with no match, or
+            // no list yet, the current objective becomes null.
+            CurrentObjective = this.AvailableObjectives?.FirstOrDefault(objVM => objVM.Objective == e.Data);
         }
 
         #endregion Event Handlers
