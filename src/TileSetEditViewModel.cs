@@ -110,8 +110,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             FocusMarkerPen = Pens.AliceBlue;
             FocusLabelBrush = Brushes.AliceBlue;
 
-            // With no tile layer, LaAcquisitionParameters stays null. Many members below then
-            // dereference it without a check.
+            // With no tile layer, LaAcquisitionParameters stays null, and the constructor skips
+            // what reads it.
             if (tileLayer != null)
             {
                 LaAcquisitionParameters = tileLayerDataCache.GetOrCreateParameters(tileLayer);
@@ -132,7 +132,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             UpdateShadingCorrectionDescription();
 
             // Seeds the local fallback step size from the parameters.
-            autoFocusStepSize = LaAcquisitionParameters.AutoFocusStepSize;
+            if (LaAcquisitionParameters != null)
+            {
+                autoFocusStepSize = LaAcquisitionParameters.AutoFocusStepSize;
+            }
 
             jobDirector = serviceFactory.GetService<IJobDirector>();
             // All these sources only schedule a debounced refresh of visibility and enabled state.
@@ -213,7 +216,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         private void UpdateAvailableFocusOptions()
         {
             var focusOptions = new List<LaFocusOption>(microscopeManager.AvailableFocusOptions);
-            if (laAcquisitionParameters.ZStackOption != ZStackOption.NoAdjustment)
+            if (laAcquisitionParameters != null && laAcquisitionParameters.ZStackOption != ZStackOption.NoAdjustment)
             {
                 CurrentFocusOption = LaFocusOption.None;
                 // The following line is kind of an odd construct, but this is what we have to do because of the
@@ -311,6 +314,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                             }
                         }
                     }
+                    // The flag's setter rebuilds the text only when the flag changes, so the text
+                    // is rebuilt here from the full list.
+                    UpdateShadingCorrectionDescription();
                 }
 
                 // Runs after the flag is recomputed, so a Corrected choice is dropped as soon as
@@ -473,12 +479,20 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         }
 
         /// <summary>
-        /// This always assigns, so a Both choice becomes None even when correction stays valid.
+        /// Writes None only when correction is not valid, so a Corrected or Both choice stays while
+        /// it is; either way the view re-reads UseShadingCorrection.
         /// </summary>
         private void EnsureCorrectShadingCorrection()
         {
             //limit usage of shading correction well when it will not be valid
-            UseShadingCorrection = UseShadingCorrection && ShadingCorrectionEnabled && ShadingCorrectionAvailable;
+            if (ShadingCorrectionEnabled && ShadingCorrectionAvailable)
+            {
+                OnPropertyChanged("UseShadingCorrection");
+            }
+            else
+            {
+                UseShadingCorrection = false;
+            }
         }
 
         public LaObjective CurrentObjective
@@ -945,7 +959,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             get
             {
-                if (Channels.Count <= LaAcquisitionParameters.AutoFocusChannel || LaAcquisitionParameters.AutoFocusChannel < 0) { return null; }
+                if (LaAcquisitionParameters == null || Channels.Count <= LaAcquisitionParameters.AutoFocusChannel || LaAcquisitionParameters.AutoFocusChannel < 0) { return null; }
                 return Channels[LaAcquisitionParameters.AutoFocusChannel];
             }
             set
