@@ -73,9 +73,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 spacing = vm.Spacing.Max;
             }
 
-            // Spacing is clamped to its own limits after the division. At the top limit Planes ×
-            // Spacing may fall short of the written span; at the bottom limit the planes are cut
-            // to fit it, so the stack stays within the focus limits.
+            // Spacing is clamped to its own limits after the division. Capped at its maximum,
+            // Planes × Spacing may fall short of the written span; raised to its minimum, the
+            // planes are cut to fit the span, so the stack stays within the focus limits.
             if (spacing < vm.Spacing.Min)
             {
                 spacing = vm.Spacing.Min;
