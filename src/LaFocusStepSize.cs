@@ -55,7 +55,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 
                 // A number given without a unit falls back to the last used unit, which starts as
                 // micrometers.
-                if ((object)unit == null && !double.IsNaN(uvalue))
+                if (unit == null && !double.IsNaN(uvalue))
                 {
                     unit = lastUsedUnit;
                     length = new Length(uvalue, unit);

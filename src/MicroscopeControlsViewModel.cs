@@ -527,7 +527,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             // Cryo changes can come from another thread, so rebuilding the collection is
             // marshalled to the dispatcher.
-            this.dispatcherService.BeginInvoke(new Action(this.RefreshChannels));
+            this.dispatcherService.BeginInvoke(this.RefreshChannels);
         }
 
         private void laMicroscopeManager_LiveSteamIsRunningChanged(object sender, EventArgs<bool> e)
@@ -724,7 +724,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             // The field has to be set before RefreshChannels, which filters on AcquisitionMode.
             this.acquisitionMode = newMode;
             // Invoke is synchronous, so Channels is already rebuilt when the loop below reads it.
-            this.dispatcherService.Invoke(new Action(this.RefreshChannels));
+            this.dispatcherService.Invoke(this.RefreshChannels);
             foreach (AcquisitionChannelViewModel channel in Channels)
             {
                 // Every listed channel already has this mode, so this selects the first channel in

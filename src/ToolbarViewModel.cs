@@ -87,7 +87,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             // The completion event may arrive off the UI thread, so closing the dialog and showing
             // errors is marshalled to the dispatcher.
-            dispatcherService.BeginInvoke((Action)(() => NavCamAcquisitionComplete(e)));
+            dispatcherService.BeginInvoke(() => NavCamAcquisitionComplete(e));
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             // Events from the manager, lock service and job director are marshalled so commands
             // and bound properties are only touched on the UI thread.
-            dispatcherService.BeginInvoke((Action)UpdateState);
+            dispatcherService.BeginInvoke(UpdateState);
         }
 
         /// <summary>

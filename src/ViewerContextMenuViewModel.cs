@@ -52,7 +52,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         private void EventHandlerUpdateState(object sender, EventArgs e)
         {
             // Marshals the update to the UI thread because these events may be raised elsewhere.
-            dispatcherService.BeginInvoke((Action)UpdateState);
+            dispatcherService.BeginInvoke(UpdateState);
         }
 
         private void UpdateState()
