@@ -39,15 +39,15 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             // N planes span N-1 gaps. A count of 0 or 1 is treated as one gap so the division
             // never divides by zero.
-            int num = vm.Planes.Value - 1;
-            if (num <= 0)
+            int gaps = vm.Planes.Value - 1;
+            if (gaps <= 0)
             {
-                num = 1;
+                gaps = 1;
             }
 
 
             // Example: a thickness of 10000 nm with 5 planes gives 10000 / 4 = 2500 nm per gap.
-            Length spacing = GetThickness() / num;
+            Length spacing = GetThickness() / gaps;
             // Abs keeps the spacing positive when FocusEnd lies below FocusStart.
             spacing = RoundToNanoMeter(spacing).Abs();
 
@@ -68,14 +68,14 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             errorMessage = null;
 
-            int num = vm.Planes.Value - 1;
-            if (num <= 0)
+            int gaps = vm.Planes.Value - 1;
+            if (gaps <= 0)
             {
-                num = 1;
+                gaps = 1;
             }
 
 
-            Length spacing = GetThickness() / num;
+            Length spacing = GetThickness() / gaps;
             spacing = RoundToNanoMeter(spacing).Abs();
 
             // The limits are inclusive, so a spacing exactly at Min or Max passes.
@@ -94,10 +94,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         /// </summary>
         private static Length RoundToNanoMeter(Length length)
         {
-            var wut = length.GetValue(LinearUnit.Nanometers);
-            wut = Math.Round(wut, 0);
-            length = new Length(wut, LinearUnit.Nanometers);
-            return length;
+            var nanometers = Math.Round(length.GetValue(LinearUnit.Nanometers), 0);
+            return new Length(nanometers, LinearUnit.Nanometers);
         }
 
         public void ValidateFocusStart()

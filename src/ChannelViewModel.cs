@@ -90,8 +90,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
             // Lists every ContrastEnhancementMethod value in declaration order, whatever
             // CanTLContrast says.
             contrastMethodOptions = new List<ContrastEnhancementMethod>();
-            var vals = System.Enum.GetValues(typeof(ContrastEnhancementMethod));
-            foreach (ContrastEnhancementMethod method in vals)
+            foreach (ContrastEnhancementMethod method in System.Enum.GetValues(typeof(ContrastEnhancementMethod)))
             {
                 contrastMethodOptions.Add(method);
             }

@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         private bool active;
         private bool connected;
 
-        public InfoBoardViewModel(String label, int tag, bool active, IDispatcherService dispatcherService, Rendario.Applications.Perseus.Plugin.LA.Manager.ILaMicroscopeManager manager)
+        public InfoBoardViewModel(String label, int tag, bool active, IDispatcherService dispatcherService, ILaMicroscopeManager manager)
         {
             this.tag = tag;
             this.dispatcherService = dispatcherService;

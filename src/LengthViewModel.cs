@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
     private readonly ValidationDelegateMethod validationDelegate;
     private readonly ValidateImpactDelegateMethod<string> validateImpactValueDelegate;
     private readonly string name;
-    private readonly Maps.Plugins.Interfaces.Services.DialogService.IDialogService dialogService;
+    private readonly IDialogService dialogService;
     private Length nValue;
     /// <summary>
     /// Min and Max both start at zero, so only a zero value passes the range rule until the owner
@@ -33,7 +33,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
 
     public delegate Length LengthSetDelegateMethod();
     public delegate void ValidationDelegateMethod();
-    public delegate bool ValidateImpactDelegateMethod<T1>(out T1 a);
+    public delegate bool ValidateImpactDelegateMethod<T1>(out T1 errorMessage);
 
     public LengthViewModel(
         string name,

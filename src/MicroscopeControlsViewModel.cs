@@ -147,9 +147,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                     if (this.objectiveControlViewModel?.CurrentObjective != null)
                     {
                         var stepSizes = new List<LaFocusStepSize>();
-                        foreach (var pair in this.ObjectiveControlViewModel.CurrentObjective.FocusSteps)
+                        foreach (var step in this.ObjectiveControlViewModel.CurrentObjective.FocusSteps)
                         {
-                            stepSizes.Add(new LaFocusStepSize(pair));
+                            stepSizes.Add(new LaFocusStepSize(step));
                         }
 
                         this.AvailableFocusSteps = stepSizes;
@@ -580,9 +580,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 if (this.ObjectiveControlViewModel.CurrentObjective != null)
                 {
                     var stepSizes = new List<LaFocusStepSize>();
-                    foreach (var pair in this.ObjectiveControlViewModel.CurrentObjective.FocusSteps)
+                    foreach (var step in this.ObjectiveControlViewModel.CurrentObjective.FocusSteps)
                     {
-                        stepSizes.Add(new LaFocusStepSize(pair));
+                        stepSizes.Add(new LaFocusStepSize(step));
                     }
 
                     this.AvailableFocusSteps = stepSizes;

@@ -13,7 +13,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
   /// </summary>
   public sealed class NumberFieldViewModel : ValidationViewModelBase
   {
-    public delegate bool ValidateImpactDelegateMethod<T1>(out T1 a);
+    public delegate bool ValidateImpactDelegateMethod<T1>(out T1 errorMessage);
 
     private readonly ValidateImpactDelegateMethod<string> validateImpactValueDelegate;
     private readonly string name;

@@ -1234,9 +1234,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 if (LaAcquisitionParameters.ObjectiveImmersion != null)
                 {
                     var mag = LaAcquisitionParameters.ObjectiveMagnification;
-                    var imer = LaAcquisitionParameters.ObjectiveImmersion.Value;
+                    var immersion = LaAcquisitionParameters.ObjectiveImmersion.Value;
                     var selectedObjective = AvailableObjectives
-                        .FirstOrDefault(objective => objective.Immersion == imer && objective.Magnification.Equals(mag));
+                        .FirstOrDefault(objective => objective.Immersion == immersion && objective.Magnification.Equals(mag));
                     return selectedObjective;
                 }
             }
@@ -1299,9 +1299,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             if (Channels.Count > 0)
             {
-                // This is true when nothing is selected.
-                var hasSelection = Channels.All(item => !item.Selected);
-                if (hasSelection)
+                var nothingSelected = Channels.All(item => !item.Selected);
+                if (nothingSelected)
                 {
                     Channels[0].Selected = true;
                 }

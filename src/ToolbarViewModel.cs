@@ -115,7 +115,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 bool isConnected = laMicroscopeManager.IsConnected;
                 // Live imaging needs a current acquisition channel; without one the toggle stays
                 // disabled.
-                bool chamberVisible = laMicroscopeManager.CurrentAcquisitionChannel != null;
+                bool hasAcquisitionChannel = laMicroscopeManager.CurrentAcquisitionChannel != null;
                 bool systemLocked = systemLockService.IsLocked;
                 bool isProjectOpen = applicationService.CurrentProject != null;
                 ResetInterlockAvailable = isConnected && laMicroscopeManager.HasInterlock;
@@ -124,7 +124,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
                 this.ResetInterlockVisible = ResetInterlockAvailable && laMicroscopeManager.CustomButtons.Count == 0;
                 // Uses the field just assigned through the property, so both read the same value.
                 this.ResetInterlockCommand.SetCanExecute(resetInterlockAvailable && !systemLocked);
-                this.ToggleLiveImagingCommand.SetCanExecute(isConnected && !systemLocked && chamberVisible);
+                this.ToggleLiveImagingCommand.SetCanExecute(isConnected && !systemLocked && hasAcquisitionChannel);
                 // A throwaway snapshot job is built only to ask whether the director would accept
                 // one; it is never queued.
                 this.SnapshotCommand.SetCanExecute(isConnected && !systemLocked && jobDirectorIdle && jobDirector.CanPreemptJob() && jobDirector.CanQueueJob(new LaSnapshotJob()) && isProjectOpen);

@@ -347,9 +347,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.ViewModels
         {
             // Taking the absolute value lets the thickness be negative when start lies above end.
             double numPlanes = Math.Abs(stackThickness / spacing) + 1;
-            double reminder = numPlanes - Math.Truncate(numPlanes);
+            double remainder = numPlanes - Math.Truncate(numPlanes);
 
-            if (reminder > 0.99)
+            if (remainder > 0.99)
             {
                 numPlanes++;
             }
